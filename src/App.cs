@@ -1,0 +1,358 @@
+// xdel.cs
+// xdel = deletes files by creation time or last modified time
+
+using System;
+using System.IO;
+using System.Collections;
+using System.Reflection;
+using System.Text.RegularExpressions;
+
+namespace xdel
+{
+	class App
+	{
+		static DateTime ctime;
+		static DateTime mtime;
+		static string directory;
+		static string pattern;
+		static string cmdline;
+		/// <summary>
+		/// If neither -ctime nor -mtime is given, nothing is selected.
+		/// </summary>
+		static bool usectime = false;
+		static bool usemtime = false;
+		static bool filesonly = true;
+		static bool dirsonly = false;
+		static bool listonly = false;
+		static bool recurse = false;
+		static ArrayList files = new ArrayList();
+		static StreamWriter sw;
+		static bool debug = false;
+		static bool dolog = false;
+		
+		[STAThread]
+		static void Main(string[] args)
+		{
+			if (args.Length == 0) {
+				Help();
+				return;
+			} else {
+				// The log flag is found before anything is written, so the "Run at" line and every
+				// later line reach the log file; the loop below sets it again harmlessly.
+				if (String.Join(",", args).IndexOf("-dolog") >= 0)
+					dolog = true;
+			}
+
+			cmdline = String.Join(" ", args);
+
+			WriteLine("Run at: " + DateTime.Now);
+
+			for (int i = 0; i < args.Length; i++) {
+				switch (args[i]) {
+					case "-ctime":
+						ctime = ParseCTime(args[i+1]);
+						// The next argument is read without a bounds check, so "-ctime" given last
+						// ends the run with an exception.
+						if (ctime == DateTime.MinValue) {
+							Console.Error.WriteLine("Error: Unable to parse ctime.");
+							return;
+						}
+						i++; // skip past date
+						WriteLine("Looking at files with creation time older than: " + ctime.ToString());
+						usectime = true;
+						break;
+					case "-mtime":
+						mtime = ParseCTime(args[i+1]);
+						if (mtime == DateTime.MinValue) {
+							Console.Error.WriteLine("Error: Unable to parse mtime.");
+							return;
+						}
+						i++; // skip past date
+						WriteLine("Looking at files with modification time older than: " + mtime.ToString());
+						usemtime = true;
+						break;
+					case "-recurse":
+						recurse = true;
+						break;
+					case "-dirsonly":
+						dirsonly = true;
+						filesonly = false;
+						break;
+					case "-filesonly":
+						dirsonly = false;
+						filesonly = true;
+						break;
+					case "-listonly":
+						listonly = true;
+						break;
+					case "-debug":
+						debug = true;
+						break;
+					case "-dolog":
+						dolog = true;
+						break;
+					case "xdel":
+						break;
+					case "xdel.exe":
+						break;
+					case "-?":
+					case "-h":
+					case "--help":
+					case "/?":
+						Help();
+						return;
+					// Any argument not listed above is taken as the target; if several are given,
+					// the last one wins.
+					default:
+						SetDirPat(args[i]);
+						break;
+				}
+
+			}
+
+			WriteLine("Directory: " + directory);
+			WriteLine("Pattern: " + pattern);
+
+			if (recurse) {
+				files = GetFilesRecurse();
+			} else {
+				DirectoryInfo di = new DirectoryInfo(directory);
+				FileSystemInfo[] fsis = di.GetFileSystemInfos(pattern);
+
+				foreach (FileSystemInfo fsi in fsis) {
+					if (debug)
+						WriteLine("analyzing:" + fsi.FullName);
+					if (usectime && fsi.CreationTime < ctime) {
+						if (filesonly && (fsi.Attributes & FileAttributes.Directory) != FileAttributes.Directory) {
+							files.Add(fsi);
+						}
+						if (dirsonly && (fsi.Attributes & FileAttributes.Directory) == FileAttributes.Directory) {
+							files.Add(fsi);
+						}
+					}
+					// With both -ctime and -mtime, an entry older by both times is added twice and
+					// appears twice in the output.
+					if (usemtime && fsi.LastWriteTime < mtime) {
+						if (filesonly && (fsi.Attributes & FileAttributes.Directory) != FileAttributes.Directory) {
+							files.Add(fsi);
+						}
+						if (dirsonly && (fsi.Attributes & FileAttributes.Directory) == FileAttributes.Directory) {
+							files.Add(fsi);
+						}
+					}
+
+				}
+			}
+
+	
+			foreach (object fsid in files) {
+				FileSystemInfo fsi = (FileSystemInfo)fsid;
+				string type = "file";
+				if (CheckIfDirectory(fsi.FullName)) type = "dir";
+				Write("DEL: [" + type + "] " + fsi.FullName);
+				if (usectime)
+					Write(" (ctime:" + fsi.CreationTime + ")");
+				if (usemtime)
+					Write(" (mtime:" + fsi.LastWriteTime + ")");
+
+				if (!listonly) {
+					// The directory check is made again at delete time because an earlier
+					// recursive delete may already have removed this entry's parent.
+					if (CheckIfDirectory(fsi.FullName)) {
+						if (Directory.Exists(fsi.FullName)) {
+							try {
+								// Recursive delete removes the whole tree, including newer entries
+								// inside it.
+								Directory.Delete(fsi.FullName, true);
+								Write("... Deleted");
+							} catch (System.IO.IOException e) {
+								Write("Error deleting dir (skipping): " + e.Message);
+							}
+						}
+					} else {
+						try {
+							File.Delete(fsi.FullName);
+							Write("... Deleted");
+						} catch (System.IO.IOException e) {
+							Write("Error deleting file (skipping): " + e.Message);
+						}
+					}
+				}
+				WriteLine("");
+			}
+			
+			WriteLine("Finished at: " + DateTime.Now);
+			WriteLine("");
+
+			if (sw != null) sw.Close();
+		}
+		
+		static void Write(string txt) {
+			Log(txt, true);
+		}
+		
+		static void WriteLine(string txt) {
+			Log(txt, false);
+		}
+		
+		/// <summary>
+		/// The log file is opened on first use in the working directory, appended to, and headed by
+		/// the raw command line.
+		/// </summary>
+		static void Log(string txt, bool noNewline) {
+			if (dolog) {
+				if (sw == null) {
+					sw = new StreamWriter("xdel.log.txt", true);
+					sw.WriteLine(cmdline);
+				}
+				if (noNewline) {
+					sw.Write(txt);
+				} else {
+					sw.WriteLine(txt);
+				}
+			}
+			
+			if (noNewline) {
+				Console.Write(txt);
+			} else {
+				Console.WriteLine(txt);
+			}
+		}
+
+		static bool CheckIfDirectory(string p)
+		{
+			return Directory.Exists(p);
+		}
+
+		static ArrayList GetFilesRecurse()
+		{
+			ArrayList items = new ArrayList();
+
+			DirectoryInfo di = new DirectoryInfo(directory);
+			FileSystemInfo[] fsis = di.GetFileSystemInfos(pattern);
+
+			foreach (FileSystemInfo fsi in fsis) {
+				
+				if (debug)
+					WriteLine("analyzing:" + fsi.FullName);
+
+				if (usectime && fsi.CreationTime < ctime) {
+					if (filesonly && !CheckIfDirectory(fsi.FullName)) {
+						items.Add(fsi);
+					}
+					if (dirsonly && CheckIfDirectory(fsi.FullName)) {
+						items.Add(fsi);
+					}
+				}
+				if (usemtime && fsi.LastWriteTime < mtime) {
+					if (filesonly && !CheckIfDirectory(fsi.FullName)) {
+						items.Add(fsi);
+					}
+					if (dirsonly && CheckIfDirectory(fsi.FullName)) {
+						items.Add(fsi);
+					}
+				}
+
+				// Recursion only descends into subfolders that match the pattern, because each
+				// level is listed with that same pattern.
+				if (CheckIfDirectory(fsi.FullName)) {
+					GetFilesRecurseSub(fsi.FullName, items);
+				}			
+				
+
+			}
+
+			return items;
+		}
+
+		static void GetFilesRecurseSub(string p, ArrayList items)
+		{
+			DirectoryInfo di = new DirectoryInfo(p);
+			FileSystemInfo[] fsis = di.GetFileSystemInfos(pattern);
+
+			foreach (FileSystemInfo fsi in fsis) {
+				
+				if (debug)
+					WriteLine("analyzing:" + fsi.FullName);
+
+				if (usectime && fsi.CreationTime < ctime) {
+					if (filesonly && !CheckIfDirectory(fsi.FullName)) {
+						items.Add(fsi);
+					}
+					if (dirsonly && CheckIfDirectory(fsi.FullName)) {
+						items.Add(fsi);
+					}
+				}
+				if (usemtime && fsi.LastWriteTime < mtime) {
+					if (filesonly && !CheckIfDirectory(fsi.FullName)) {
+						items.Add(fsi);
+					}
+					if (dirsonly && CheckIfDirectory(fsi.FullName)) {
+						items.Add(fsi);
+					}
+				}
+
+				if (CheckIfDirectory(fsi.FullName)) {
+					GetFilesRecurseSub(fsi.FullName, items);
+				}			
+			}
+
+		}
+
+		static void SetDirPat(string path)
+		{
+			// Because .NET doesn't support wildcards in the root and we do, deal with it.
+			if (!path.EndsWith("*")) {
+				pattern = "*";
+				directory = path;
+				// A path ending in backslash-quote on the command line arrives with a stray
+				// trailing quote, which is dropped here.
+				if (directory.EndsWith("\"")) {
+					// optimizeish .. might break things, but we need to account for funny double quote escape.
+					directory = directory.Substring(0, directory.Length-1);
+				}
+			} else {
+				// With a trailing '*', the text after the last backslash becomes the pattern and
+				// the rest stays as the directory, e.g. "C:\logs\*.tmp*" gives directory
+				// "C:\logs\" and pattern "*.tmp*".
+				pattern = path.Substring(path.LastIndexOf("\\")+1);
+				directory = path.Substring(0, path.Length-pattern.Length);
+			}
+		}
+
+		static DateTime ParseCTime(string time)
+		{
+			int curi = 0;
+			DateTime now = DateTime.Now;
+
+			// now
+			if (time.Length >= 3 && time.Substring(curi, 3).ToLower() == "now") {
+				now = DateTime.Now;
+				curi += 3;
+			} else {
+				return DateTime.MinValue;
+			}
+
+			// Only the first "-<digits>d" after "now" counts; "now-7d" gives now minus 7 days,
+			// while "now" alone, "now7d" or "now-7h" return MinValue, which callers treat as a
+			// parse failure.
+			Match m = Regex.Match(time, @"\-(?<num>\d+)d");
+			if (m.Success) {
+				string s_num = m.Groups["num"].Value;
+				int num = int.Parse(s_num);
+				now = now.AddDays(num * -1);
+			} else {
+				return DateTime.MinValue;
+			}
+			
+			return now;
+		}
+
+		static void Help()
+		{
+			System.IO.Stream s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("xdel.readme.txt");
+			StreamReader sr = new StreamReader(s);
+			Console.Write(sr.ReadToEnd());
+		}
+	}
+}
