@@ -50,9 +50,7 @@ namespace xdel
 			for (int i = 0; i < args.Length; i++) {
 				switch (args[i]) {
 					case "-ctime":
-						ctime = ParseCTime(args[i+1]);
-						// The next argument is read without a bounds check, so "-ctime" given last
-						// ends the run with an exception.
+						ctime = i+1 < args.Length ? ParseCTime(args[i+1]) : DateTime.MinValue;
 						if (ctime == DateTime.MinValue) {
 							Console.Error.WriteLine("Error: Unable to parse ctime.");
 							return;
@@ -62,7 +60,7 @@ namespace xdel
 						usectime = true;
 						break;
 					case "-mtime":
-						mtime = ParseCTime(args[i+1]);
+						mtime = i+1 < args.Length ? ParseCTime(args[i+1]) : DateTime.MinValue;
 						if (mtime == DateTime.MinValue) {
 							Console.Error.WriteLine("Error: Unable to parse mtime.");
 							return;
@@ -129,10 +127,7 @@ namespace xdel
 						if (dirsonly && (fsi.Attributes & FileAttributes.Directory) == FileAttributes.Directory) {
 							files.Add(fsi);
 						}
-					}
-					// With both -ctime and -mtime, an entry older by both times is added twice and
-					// appears twice in the output.
-					if (usemtime && fsi.LastWriteTime < mtime) {
+					} else if (usemtime && fsi.LastWriteTime < mtime) {
 						if (filesonly && (fsi.Attributes & FileAttributes.Directory) != FileAttributes.Directory) {
 							files.Add(fsi);
 						}
@@ -243,8 +238,7 @@ namespace xdel
 					if (dirsonly && CheckIfDirectory(fsi.FullName)) {
 						items.Add(fsi);
 					}
-				}
-				if (usemtime && fsi.LastWriteTime < mtime) {
+				} else if (usemtime && fsi.LastWriteTime < mtime) {
 					if (filesonly && !CheckIfDirectory(fsi.FullName)) {
 						items.Add(fsi);
 					}
@@ -252,14 +246,10 @@ namespace xdel
 						items.Add(fsi);
 					}
 				}
+			}
 
-				// Recursion only descends into subfolders that match the pattern, because each
-				// level is listed with that same pattern.
-				if (CheckIfDirectory(fsi.FullName)) {
-					GetFilesRecurseSub(fsi.FullName, items);
-				}			
-				
-
+			foreach (DirectoryInfo sub in di.GetDirectories()) {
+				GetFilesRecurseSub(sub.FullName, items);
 			}
 
 			return items;
@@ -282,8 +272,7 @@ namespace xdel
 					if (dirsonly && CheckIfDirectory(fsi.FullName)) {
 						items.Add(fsi);
 					}
-				}
-				if (usemtime && fsi.LastWriteTime < mtime) {
+				} else if (usemtime && fsi.LastWriteTime < mtime) {
 					if (filesonly && !CheckIfDirectory(fsi.FullName)) {
 						items.Add(fsi);
 					}
@@ -291,10 +280,10 @@ namespace xdel
 						items.Add(fsi);
 					}
 				}
+			}
 
-				if (CheckIfDirectory(fsi.FullName)) {
-					GetFilesRecurseSub(fsi.FullName, items);
-				}			
+			foreach (DirectoryInfo sub in di.GetDirectories()) {
+				GetFilesRecurseSub(sub.FullName, items);
 			}
 
 		}

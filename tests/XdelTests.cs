@@ -70,6 +70,17 @@ namespace xdel.Tests
 			Assert.True(File.Exists(oldTxt));
 		}
 
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void EntryOlderByBothTimesIsSelectedOnce(bool recurse)
+		{
+			Make(@"logs/old.txt", true);
+			Make(@"logs/sub/old.txt", true);
+			string output = recurse ? Run("logs", "-ctime", "now-5d", "-mtime", "now-5d", "-recurse") : Run("logs", "-ctime", "now-5d", "-mtime", "now-5d");
+			Assert.Equal(recurse ? 2 : 1, output.Split("DEL:").Length - 1);
+		}
+
 		[Fact]
 		public void ListonlyListsAndDeletesNothing()
 		{
@@ -88,6 +99,16 @@ namespace xdel.Tests
 			Run("logs", "-recurse", "-mtime", "now-5d");
 			Assert.False(File.Exists(oldSub));
 			Assert.True(File.Exists(newSub));
+		}
+
+		[Fact]
+		public void RecurseWithWildcardGoesIntoEverySubfolder()
+		{
+			string oldTmp = Make(@"logs/archive/c.tmp", true);
+			string oldTxt = Make(@"logs/archive/d.txt", true);
+			Run(@"logs\*.tmp*", "-recurse", "-mtime", "now-5d");
+			Assert.False(File.Exists(oldTmp));
+			Assert.True(File.Exists(oldTxt));
 		}
 
 		[Fact]
@@ -121,11 +142,16 @@ namespace xdel.Tests
 			Assert.Contains("analyzing:" + b, output);
 		}
 
-		[Fact]
-		public void UnparseableTimeIsAnErrorAndDeletesNothing()
+		[Theory]
+		[InlineData("Error: Unable to parse mtime.", "logs", "-mtime", "now-7h")]
+		[InlineData("Error: Unable to parse ctime.", "logs", "-ctime")]
+		[InlineData("Error: Unable to parse mtime.", "logs", "-mtime")]
+		public void UnparseableOrMissingTimeIsAnErrorAndDeletesNothing(string error, params string[] args)
 		{
 			string old = Make(@"logs/old.txt", true);
-			Assert.Contains("Error: Unable to parse mtime.", Run("logs", "-mtime", "now-7h"));
+			string output = Run(args);
+			Assert.Contains(error, output);
+			Assert.DoesNotContain("Exception", output);
 			Assert.True(File.Exists(old));
 		}
 	}
