@@ -71,14 +71,13 @@ namespace xdel.Tests
 		}
 
 		[Theory]
-		[InlineData(false)]
-		[InlineData(true)]
-		public void EntryOlderByBothTimesIsSelectedOnce(bool recurse)
+		[InlineData(1, "logs", "-ctime", "now-5d", "-mtime", "now-5d")]
+		[InlineData(2, "logs", "-ctime", "now-5d", "-mtime", "now-5d", "-recurse")]
+		public void EntryOlderByBothTimesIsSelectedOnce(int selected, params string[] args)
 		{
 			Make(@"logs/old.txt", true);
 			Make(@"logs/sub/old.txt", true);
-			string output = recurse ? Run("logs", "-ctime", "now-5d", "-mtime", "now-5d", "-recurse") : Run("logs", "-ctime", "now-5d", "-mtime", "now-5d");
-			Assert.Equal(recurse ? 2 : 1, output.Split("DEL:").Length - 1);
+			Assert.Equal(selected, Run(args).Split("DEL:").Length - 1);
 		}
 
 		[Fact]
