@@ -162,6 +162,8 @@ namespace xdel
 								Write("... Deleted");
 							} catch (System.IO.IOException e) {
 								Write("Error deleting dir (skipping): " + e.Message);
+							} catch (UnauthorizedAccessException e) {
+								Write("Error deleting dir (skipping): " + e.Message);
 							}
 						}
 					} else {
@@ -169,6 +171,8 @@ namespace xdel
 							File.Delete(fsi.FullName);
 							Write("... Deleted");
 						} catch (System.IO.IOException e) {
+							Write("Error deleting file (skipping): " + e.Message);
+						} catch (UnauthorizedAccessException e) {
 							Write("Error deleting file (skipping): " + e.Message);
 						}
 					}

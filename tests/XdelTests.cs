@@ -59,6 +59,24 @@ namespace xdel.Tests
 		}
 
 		[Fact]
+		public void FileThatCannotBeDeletedIsSkippedAndTheRunGoesOn()
+		{
+			// Mono deletes a read-only file as Unix does, and root passes every permission;
+			// the immutable flag makes File.Delete throw UnauthorizedAccessException.
+			string locked = Make(@"logs/locked.txt", true);
+			string old = Make(@"logs/old.txt", true);
+			Process.Start("chattr", "+i " + locked).WaitForExit();
+			try {
+				string output = Run("logs", "-mtime", "now-5d");
+				Assert.Contains("Error deleting file (skipping): ", output);
+				Assert.Contains("Finished at: ", output);
+				Assert.False(File.Exists(old));
+			} finally {
+				Process.Start("chattr", "-i " + locked).WaitForExit();
+			}
+		}
+
+		[Fact]
 		public void CtimeWithWildcardDeletesOnlyOldMatchingFiles()
 		{
 			string oldTmp = Make(@"logs/a.tmp", true);
