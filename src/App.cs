@@ -307,9 +307,11 @@ namespace xdel
 			} else {
 				// With a trailing '*', the text after the last backslash becomes the pattern and
 				// the rest stays as the directory, e.g. "C:\logs\*.tmp*" gives directory
-				// "C:\logs\" and pattern "*.tmp*".
+				// "C:\logs\" and pattern "*.tmp*"; a bare "*.tmp*" looks in the current folder.
 				pattern = path.Substring(path.LastIndexOf("\\")+1);
 				directory = path.Substring(0, path.Length-pattern.Length);
+				if (directory.Length == 0)
+					directory = ".";
 			}
 		}
 

@@ -82,10 +82,14 @@ namespace xdel.Tests
 			string oldTmp = Make(@"logs/a.tmp", true);
 			string newTmp = Make(@"logs/b.tmp", false);
 			string oldTxt = Make(@"logs/c.txt", true);
+			string here = Make(@"d.tmp", true);
 			Run(@"logs\*.tmp*", "-ctime", "now-5d");
 			Assert.False(File.Exists(oldTmp));
 			Assert.True(File.Exists(newTmp));
 			Assert.True(File.Exists(oldTxt));
+			Assert.True(File.Exists(here));
+			Run("*.tmp*", "-ctime", "now-5d");
+			Assert.False(File.Exists(here));
 		}
 
 		[Theory]
