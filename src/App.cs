@@ -108,6 +108,11 @@ namespace xdel
 
 			}
 
+			if (directory == null) {
+				Console.Error.WriteLine("Error: No target given.");
+				return;
+			}
+
 			WriteLine("Directory: " + directory);
 			WriteLine("Pattern: " + pattern);
 
