@@ -148,7 +148,7 @@ namespace xdel
 			foreach (object fsid in files) {
 				FileSystemInfo fsi = (FileSystemInfo)fsid;
 				string type = "file";
-				if (CheckIfDirectory(fsi.FullName)) type = "dir";
+				if (fsi is DirectoryInfo) type = "dir";
 				Write("DEL: [" + type + "] " + fsi.FullName);
 				if (usectime)
 					Write(" (ctime:" + fsi.CreationTime + ")");
@@ -156,9 +156,9 @@ namespace xdel
 					Write(" (mtime:" + fsi.LastWriteTime + ")");
 
 				if (!listonly) {
-					// The directory check is made again at delete time because an earlier
-					// recursive delete may already have removed this entry's parent.
-					if (CheckIfDirectory(fsi.FullName)) {
+					// A folder is checked to still exist at delete time because an earlier
+					// recursive delete may already have removed it with its parent.
+					if (fsi is DirectoryInfo) {
 						if (Directory.Exists(fsi.FullName)) {
 							try {
 								// Recursive delete removes the whole tree, including newer entries
