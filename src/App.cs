@@ -207,6 +207,7 @@ namespace xdel
 			if (dolog) {
 				if (sw == null) {
 					sw = new StreamWriter("xdel.log.txt", true);
+					sw.AutoFlush = true;
 					sw.WriteLine(cmdline);
 				}
 				if (noNewline) {
