@@ -145,8 +145,7 @@ namespace xdel
 			}
 
 	
-			foreach (object fsid in files) {
-				FileSystemInfo fsi = (FileSystemInfo)fsid;
+			foreach (FileSystemInfo fsi in files) {
 				string type = "file";
 				if (fsi is DirectoryInfo) type = "dir";
 				Write("DEL: [" + type + "] " + fsi.FullName);
