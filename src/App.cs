@@ -338,8 +338,7 @@ namespace xdel
 			// parse failure.
 			Match m = Regex.Match(time, @"\-(?<num>\d+)d");
 			if (m.Success) {
-				string s_num = m.Groups["num"].Value;
-				int num = int.Parse(s_num);
+				int num = int.Parse(m.Groups["num"].Value);
 				now = now.AddDays(num * -1);
 			} else {
 				return DateTime.MinValue;
