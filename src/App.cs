@@ -50,7 +50,7 @@ namespace xdel
 			for (int i = 0; i < args.Length; i++) {
 				switch (args[i]) {
 					case "-ctime":
-						ctime = i+1 < args.Length ? ParseCTime(args[i+1]) : DateTime.MinValue;
+						ctime = i+1 < args.Length ? ParseTime(args[i+1]) : DateTime.MinValue;
 						if (ctime == DateTime.MinValue) {
 							Console.Error.WriteLine("Error: Unable to parse ctime.");
 							return;
@@ -60,7 +60,7 @@ namespace xdel
 						usectime = true;
 						break;
 					case "-mtime":
-						mtime = i+1 < args.Length ? ParseCTime(args[i+1]) : DateTime.MinValue;
+						mtime = i+1 < args.Length ? ParseTime(args[i+1]) : DateTime.MinValue;
 						if (mtime == DateTime.MinValue) {
 							Console.Error.WriteLine("Error: Unable to parse mtime.");
 							return;
@@ -320,7 +320,7 @@ namespace xdel
 			}
 		}
 
-		static DateTime ParseCTime(string time)
+		static DateTime ParseTime(string time)
 		{
 			int curi = 0;
 			DateTime now = DateTime.Now;
